@@ -1,0 +1,11 @@
+namespace VelriVio.Core.Services;
+
+/// <summary>
+/// Self-test snapshot; each nullable field can be absent independently of Running.
+/// </summary>
+public sealed record SelfTestProgress(
+    bool Running,
+    int? ProgressPct,
+    string? ResultString,
+    bool? Passed,
+    long? LbaOfFailure);
