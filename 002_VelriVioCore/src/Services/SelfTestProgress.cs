@@ -5,7 +5,7 @@ namespace VelriVio.Core.Services;
 /// </summary>
 public sealed record SelfTestProgress(
     bool Running,
-    int? ProgressPct,
-    string? ResultString,
+    int? ProgressPercent,
+    string? LastResult,
     bool? Passed,
-    long? LbaOfFailure);
+    long? LbaOfFirstError);

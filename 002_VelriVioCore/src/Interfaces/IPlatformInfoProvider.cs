@@ -1,0 +1,9 @@
+using VelriVio.Core.Models;
+
+namespace VelriVio.Core.Interfaces;
+
+public interface IPlatformInfoProvider
+{
+    HardwareInfo? GetHardwareInfo();
+    string GetDetailedOsVersion();
+}

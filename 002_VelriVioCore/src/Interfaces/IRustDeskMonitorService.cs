@@ -1,0 +1,9 @@
+namespace VelriVio.Core.Interfaces;
+
+public interface IRustDeskMonitorService
+{
+    bool IsRustDeskInstalled();
+    bool IsRustDeskServiceRunning();
+    string? GetRustDeskExecutablePath();
+    Task<string?> GetRustDeskIdAsync();
+}
