@@ -4,4 +4,7 @@ namespace VelriVio.Core.Services;
 public sealed class AgentConfiguration
 {
     public string BackendHttpsUrl { get; set; } = string.Empty;
+
+    /// <summary>The RustDesk executable; empty for the per-OS default.</summary>
+    public string? RustDeskPath { get; set; }
 }

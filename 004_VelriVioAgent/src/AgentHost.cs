@@ -1,0 +1,96 @@
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using VelriVio.Core.Interfaces;
+using VelriVio.Core.Ipc;
+using VelriVio.Core.Models;
+using VelriVio.Core.Services;
+using VelriVio.Windows.Services;
+
+namespace VelriVio.Agent;
+
+/// <summary>
+/// The agent: creates the Core services from the configuration, enrolls from the code file, and
+/// serves the UI over IPC.
+/// </summary>
+public sealed class AgentHost
+{
+    /// <summary>Where the UI's IpcClient connects (its NamedPipeIpcServerName and UnixSocketPath).</summary>
+    public static string IpcAddress => OperatingSystem.IsWindows() ? "VelriVio" : "/var/tmp/selretec-agent.sock";
+
+    public static string DefaultStateDirectory => OperatingSystem.IsWindows()
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelriVio")
+        : "/var/lib/selretec-agent";
+
+    private readonly ILogger<AgentHost> _logger;
+    private readonly IRustDeskMonitorService _rustDesk;
+    private readonly EnrollmentCoordinator _enrollment;
+    private readonly AgentTicketsClient _tickets;
+    private readonly DiagnosticBundleService _diagnostics;
+    private readonly IpcServer _ipc;
+    private string _rustDeskId = string.Empty;
+
+    public AgentHost(AgentConfiguration cfg, ILoggerFactory loggers, string stateDirectory, string ipcAddress)
+    {
+        _logger = loggers.CreateLogger<AgentHost>();
+        IAgentTokenStore tokenStore = OperatingSystem.IsWindows()
+            ? new WindowsAgentTokenStore(loggers.CreateLogger<WindowsAgentTokenStore>())
+            : new FileAgentTokenStore(Path.Combine(stateDirectory, "agent.token"), loggers.CreateLogger<FileAgentTokenStore>());
+        _rustDesk = new RustDeskMonitorService(cfg.RustDeskPath, loggers.CreateLogger<RustDeskMonitorService>());
+        var http = new HttpClient();
+        _enrollment = new EnrollmentCoordinator(new EnrollmentClient(http, cfg, loggers.CreateLogger<EnrollmentClient>()),
+            tokenStore, Path.Combine(stateDirectory, "enrollment.code"), loggers.CreateLogger<EnrollmentCoordinator>());
+        _tickets = new AgentTicketsClient(http, () => _rustDeskId, tokenStore, cfg, loggers.CreateLogger<AgentTicketsClient>());
+        IEventLogReader eventLog = OperatingSystem.IsWindows() ? new WindowsEventLogReader() : new JournalEventLogReader();
+        _diagnostics = new DiagnosticBundleService(new PlatformInfoProvider(), _rustDesk, eventLog, http,
+            loggers.CreateLogger<DiagnosticBundleService>());
+        _ipc = new IpcServer(ipcAddress, HandleAsync, loggers.CreateLogger<IpcServer>());
+    }
+
+    /// <summary>Runs until cancelled.</summary>
+    public async Task RunAsync(CancellationToken ct)
+    {
+        _rustDeskId = await _rustDesk.GetRustDeskIdAsync().ConfigureAwait(false) ?? string.Empty;
+        _logger.LogInformation("RustDesk ID: {Id}", _rustDeskId.Length > 0 ? _rustDeskId : "(none)");
+        await _enrollment.TryAutoEnrollFromFileAsync(_rustDeskId, _rustDeskId, Environment.MachineName, ct).ConfigureAwait(false);
+        _logger.LogInformation("Enrolled: {Enrolled}", _enrollment.IsEnrolled);
+        await _ipc.RunAsync(ct).ConfigureAwait(false);
+    }
+
+    private async Task<object?> HandleAsync(string method, JsonElement payload, CancellationToken ct) => method switch
+    {
+        "machine.context" => new MachineContext(_rustDeskId, null!, Environment.MachineName, RuntimeInformation.OSDescription,
+            typeof(AgentHost).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", false),
+        "tickets.list" => (await _tickets.ListAsync(ct: ct)).Items,
+        "tickets.open" => await OpenTicketAsync(payload.Deserialize<OpenTicketRequest>(IpcFraming.JsonOptions)!, ct),
+        "tickets.get" => await _tickets.GetAsync(Args(payload).TicketId, ct),
+        "tickets.message" => await _tickets.PostMessageAsync(Args(payload).TicketId, Args(payload).Body ?? string.Empty, ct),
+        "tickets.close" => await _tickets.CloseAsync(Args(payload).TicketId, ct),
+        "enrollment.status" => new EnrollmentStatusDto(_enrollment.IsEnrolled, _rustDeskId),
+        "enrollment.enroll" => await _enrollment.EnrollAsync(Args(payload).Code ?? string.Empty, _rustDeskId, _rustDeskId,
+            Environment.MachineName, ct),
+        _ => throw new NotSupportedException($"Unknown IPC method: {method}"),
+    };
+
+    private async Task<TicketDetailDto> OpenTicketAsync(OpenTicketRequest request, CancellationToken ct)
+    {
+        var detail = await _tickets.OpenTicketAsync(request, ct).ConfigureAwait(false);
+        if (!request.AttachDiagnostics || detail.Messages.Count == 0) return detail;
+        try
+        {
+            var bundle = await _diagnostics.CollectAsync(ct).ConfigureAwait(false);
+            await _tickets.UploadAttachmentAsync(detail.Summary.Id, detail.Messages[0].Id,
+                $"diagnostics-{DateTime.UtcNow:yyyyMMdd-HHmmss}.zip", "application/zip", bundle, isDiagnosticBundle: true, ct)
+                .ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Diagnostic bundle upload for ticket {Id} failed", detail.Summary.Id);
+        }
+        return detail;
+    }
+
+    private static IpcArgs Args(JsonElement payload) => payload.Deserialize<IpcArgs>(IpcFraming.JsonOptions)!;
+
+    private sealed record IpcArgs(int TicketId, string? Body, string? Code);
+}
