@@ -1,17 +1,21 @@
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using VelriVio.Core.Handlers;
 using VelriVio.Core.Interfaces;
 using VelriVio.Core.Ipc;
 using VelriVio.Core.Models;
 using VelriVio.Core.Services;
 using VelriVio.Windows.Services;
+using VelriVio.Windows.Services.Handlers;
 
 namespace VelriVio.Agent;
 
 /// <summary>
-/// The agent: creates the Core services from the configuration, enrolls from the code file, and
-/// serves the UI over IPC.
+/// The agent: creates the Core services from the configuration, enrolls from the code file, serves
+/// the UI over IPC, provisions smartctl (and on Windows the UI), and once enrolled keeps the
+/// backend WebSocket open for commands and ticket events.
 /// </summary>
 public sealed class AgentHost
 {
@@ -22,16 +26,24 @@ public sealed class AgentHost
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelriVio")
         : "/var/lib/selretec-agent";
 
+    /// <summary>Where the UI is installed on Windows, and its autostart value and process names.</summary>
+    private static readonly string UiTargetPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "VelriVio", "VelriVio.UI.exe");
+
+    private readonly ILoggerFactory _loggers;
     private readonly ILogger<AgentHost> _logger;
     private readonly IRustDeskMonitorService _rustDesk;
     private readonly EnrollmentCoordinator _enrollment;
     private readonly AgentTicketsClient _tickets;
     private readonly DiagnosticBundleService _diagnostics;
     private readonly IpcServer _ipc;
+    private readonly WebSocketService _webSocket;
+    private readonly IRustDeskPasswordApplier _passwordApplier;
     private string _rustDeskId = string.Empty;
 
     public AgentHost(AgentConfiguration cfg, ILoggerFactory loggers, string stateDirectory, string ipcAddress)
     {
+        _loggers = loggers;
         _logger = loggers.CreateLogger<AgentHost>();
         IAgentTokenStore tokenStore = OperatingSystem.IsWindows()
             ? new WindowsAgentTokenStore(loggers.CreateLogger<WindowsAgentTokenStore>())
@@ -45,6 +57,9 @@ public sealed class AgentHost
         _diagnostics = new DiagnosticBundleService(new PlatformInfoProvider(), _rustDesk, eventLog, http,
             loggers.CreateLogger<DiagnosticBundleService>());
         _ipc = new IpcServer(ipcAddress, HandleAsync, loggers.CreateLogger<IpcServer>());
+        _webSocket = new WebSocketService(cfg, tokenStore, () => _rustDeskId, loggers.CreateLogger<WebSocketService>());
+        _passwordApplier = new RustDeskPasswordApplier(_rustDesk, new RustDeskPasswordVerifier(), cfg.RustDeskConfigPath,
+            loggers.CreateLogger<RustDeskPasswordApplier>());
     }
 
     /// <summary>Runs until cancelled.</summary>
@@ -54,13 +69,80 @@ public sealed class AgentHost
         _logger.LogInformation("RustDesk ID: {Id}", _rustDeskId.Length > 0 ? _rustDeskId : "(none)");
         await _enrollment.TryAutoEnrollFromFileAsync(_rustDeskId, _rustDeskId, Environment.MachineName, ct).ConfigureAwait(false);
         _logger.LogInformation("Enrolled: {Enrolled}", _enrollment.IsEnrolled);
-        await _ipc.RunAsync(ct).ConfigureAwait(false);
+        var ipc = _ipc.RunAsync(ct);
+
+        var smartctlPath = await new SmartctlProvisioner(_loggers.CreateLogger<SmartctlProvisioner>(), typeof(AgentHost).Assembly,
+            "smartctl", "smartctl.version").EnsureAsync(ct).ConfigureAwait(false);
+        var dispatcher = new GenericCommandDispatcher(_loggers.CreateLogger<GenericCommandDispatcher>(), _webSocket,
+            CreateHandlers(new SmartctlInvoker(_loggers.CreateLogger<SmartctlInvoker>(), smartctlPath)));
+        if (OperatingSystem.IsWindows()) await BootstrapUiAsync(ct).ConfigureAwait(false);
+
+        _webSocket.MessageReceived += async message =>
+        {
+            if (message.Type == "generic_command")
+                await dispatcher.DispatchAsync(message, ct).ConfigureAwait(false);
+            else if (message.Type.StartsWith("ticket.", StringComparison.Ordinal))
+                await _ipc.PublishAsync(IpcEvent.Create(message.Type,
+                    JsonDocument.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(message.Data)).RootElement)).ConfigureAwait(false);
+        };
+        try
+        {
+            await _enrollment.WaitUntilEnrolledAsync(ct).ConfigureAwait(false);
+            await _webSocket.RunAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        await ipc.ConfigureAwait(false);
     }
+
+    /// <summary>Removes the UI's autostart entry and executable (Windows only).</summary>
+    public Task UninstallAsync(CancellationToken ct)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            _logger.LogInformation("Nothing to uninstall: the UI is installed by the agent on Windows only");
+            return Task.CompletedTask;
+        }
+        return CreateUiBootstrap(new EmbeddedUiPayload([], string.Empty)).UninstallAsync(ct);
+    }
+
+    private IEnumerable<ICommandHandler> CreateHandlers(SmartctlInvoker smartctl)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            yield return new WindowsPatchInstallHandler(_loggers.CreateLogger<WindowsPatchInstallHandler>());
+            yield return new WindowsPatchScanHandler(new WindowsPatchInventoryService(_loggers.CreateLogger<WindowsPatchInventoryService>()));
+        }
+        yield return new RustDeskSetPasswordHandler(_passwordApplier);
+        yield return new SmartScanHandler(smartctl);
+        yield return new SmartSelfTestHandler(smartctl);
+        yield return new SmartSelfTestStatusHandler(smartctl);
+        yield return new SmartSelfTestAbortHandler(smartctl);
+    }
+
+    /// <summary>Installs the UI embedded in this assembly (when a build embedded it) and its autostart entry.</summary>
+    [SupportedOSPlatform("windows")]
+    private async Task BootstrapUiAsync(CancellationToken ct)
+    {
+        try
+        {
+            var payload = EmbeddedUiPayload.LoadFrom(typeof(AgentHost).Assembly, "VelriVio.UI.exe", "VelriVio.UI.version");
+            await CreateUiBootstrap(payload).EnsureAsync(ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning("UI bootstrap skipped: {Message}", ex.Message);
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    private UiBootstrapOrchestrator CreateUiBootstrap(EmbeddedUiPayload payload) =>
+        new(payload, new WindowsFileSystem(), new HklmRunAutostartRegistry(), new TaskkillProcessKiller(),
+            UiTargetPath, "VelriVioUI", "VelriVio.UI", _loggers.CreateLogger<UiBootstrapOrchestrator>());
 
     private async Task<object?> HandleAsync(string method, JsonElement payload, CancellationToken ct) => method switch
     {
         "machine.context" => new MachineContext(_rustDeskId, null!, Environment.MachineName, RuntimeInformation.OSDescription,
-            typeof(AgentHost).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", false),
+            typeof(AgentHost).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", _webSocket.IsConnected),
         "tickets.list" => (await _tickets.ListAsync(ct: ct)).Items,
         "tickets.open" => await OpenTicketAsync(payload.Deserialize<OpenTicketRequest>(IpcFraming.JsonOptions)!, ct),
         "tickets.get" => await _tickets.GetAsync(Args(payload).TicketId, ct),

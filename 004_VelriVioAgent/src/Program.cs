@@ -5,7 +5,7 @@ using VelriVio.Agent;
 using VelriVio.Core.Services;
 
 // agent.json beside the executable, unless a path is given as the first argument.
-var configPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "agent.json");
+var configPath = args.FirstOrDefault(a => !a.StartsWith("--")) ?? Path.Combine(AppContext.BaseDirectory, "agent.json");
 var cfg = JsonSerializer.Deserialize<AgentConfiguration>(File.ReadAllText(configPath),
     new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
 
@@ -32,4 +32,7 @@ using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
 });
 
 var host = new AgentHost(cfg, loggers, AgentHost.DefaultStateDirectory, AgentHost.IpcAddress);
-await host.RunAsync(stop.Token);
+if (args.Contains("--uninstall"))
+    await host.UninstallAsync(stop.Token);
+else
+    await host.RunAsync(stop.Token);

@@ -1,5 +1,8 @@
 // Stand-in for the support backend (a server that commands machines): the agent's REST routes
-// in memory, with signatures checked, and the support side for runs by hand. Not the real backend.
+// in memory, with signatures checked, the agent WebSocket, and the support side for runs by hand.
+// Not the real backend.
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -23,6 +26,7 @@ public static class StubBackend
         var state = new BackendState((builder.Configuration["EnrollmentCodes"] ?? "")
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         var app = builder.Build();
+        app.UseWebSockets();
 
         app.Use(async (ctx, next) =>
         {
@@ -108,14 +112,61 @@ public static class StubBackend
                 return a is null ? Detail(404, "Attachment not found") : Results.File(a.Data, a.MimeType, a.OriginalFilename);
             }
         });
-        app.MapPost("/support/tickets/{id:int}/reply", (int id, MessageBody body) =>
-            WithTicket(state, id, null, t => Results.Ok(t.Add(state, "ADMIN", body.Body))));
-        app.MapPost("/support/tickets/{id:int}/status", (int id, StatusBody body) => WithTicket(state, id, null, t =>
+        app.MapPost("/support/tickets/{id:int}/reply", async (int id, MessageBody body) =>
         {
-            t.Status = body.Status;
-            return Results.Ok(t.Summary());
-        }));
+            var result = WithTicket(state, id, null, t => Results.Ok(t.Add(state, "ADMIN", body.Body)));
+            await PushTicketEventAsync(state, id, "ticket.message_added");
+            return result;
+        });
+        app.MapPost("/support/tickets/{id:int}/status", async (int id, StatusBody body) =>
+        {
+            var result = WithTicket(state, id, null, t =>
+            {
+                t.Status = body.Status;
+                return Results.Ok(t.Summary());
+            });
+            await PushTicketEventAsync(state, id, "ticket.status_changed");
+            return result;
+        });
+
+        // The agent's WebSocket, opened with X-RustDesk-ID and its token as a bearer.
+        app.Map("/agent/ws", async ctx =>
+        {
+            var machine = Machine(ctx.Request);
+            string? token;
+            lock (state) state.Machines.TryGetValue(machine, out token);
+            if (!ctx.WebSockets.IsWebSocketRequest || token is null || ctx.Request.Headers.Authorization != "Bearer " + token)
+            {
+                await Detail(401, "Invalid agent credentials").ExecuteAsync(ctx);
+                return;
+            }
+            using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
+            var agent = new AgentSocket(socket);
+            state.Sockets[machine] = agent;
+            app.Logger.LogInformation("Agent {RustDeskId} connected", machine);
+            await agent.ReceiveAsync(ctx.RequestAborted);
+            state.Sockets.TryRemove(new(machine, agent));
+        });
+
+        // Sends a generic_command to the connected agent (the one named by rustdesk_id, or the first)
+        // and returns its command_result's data.
+        app.MapPost("/support/commands", async (CommandBody body) =>
+        {
+            var agent = body.RustdeskId is { } id ? state.Sockets.GetValueOrDefault(id) : state.Sockets.Values.FirstOrDefault();
+            if (agent is null) return Detail(404, "No agent connected");
+            var commandId = Guid.NewGuid().ToString("N");
+            var result = await agent.CommandAsync(commandId, new { command_id = commandId, command_name = body.CommandName, args = body.Args });
+            return result is null ? Detail(504, "The agent did not answer in time") : Results.Json(result);
+        });
         return app;
+    }
+
+    private static async Task PushTicketEventAsync(BackendState state, int ticketId, string type)
+    {
+        string? machine;
+        lock (state) machine = state.Tickets.FirstOrDefault(t => t.Id == ticketId)?.Machine;
+        if (machine is not null && state.Sockets.TryGetValue(machine, out var agent))
+            await agent.SendAsync(new { type, data = new { ticketId } });
     }
 
     private static IResult Detail(int status, string detail) => Results.Json(new { detail }, statusCode: status);
@@ -158,12 +209,59 @@ public static class StubBackend
         public List<Ticket> Tickets { get; } = new();
         public List<Attachment> Attachments { get; } = new();
         public int NextMessageId = 1;
+        public ConcurrentDictionary<string, AgentSocket> Sockets { get; } = new();
+    }
+
+    /// <summary>One agent's WebSocket: sends messages and matches command_result replies by command_id.</summary>
+    private sealed class AgentSocket(WebSocket socket)
+    {
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
+        private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonElement>> _pending = new();
+
+        public async Task SendAsync(object message)
+        {
+            await _sendLock.WaitAsync();
+            try { await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, default); }
+            finally { _sendLock.Release(); }
+        }
+
+        public async Task<JsonElement?> CommandAsync(string commandId, object data)
+        {
+            var reply = _pending[commandId] = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            await SendAsync(new { type = "generic_command", data });
+            try { return await reply.Task.WaitAsync(TimeSpan.FromMinutes(2)); }
+            catch (TimeoutException) { return null; }
+            finally { _pending.TryRemove(commandId, out _); }
+        }
+
+        public async Task ReceiveAsync(CancellationToken ct)
+        {
+            var buffer = new byte[64 * 1024];
+            using var text = new MemoryStream();
+            try
+            {
+                while (true)
+                {
+                    var r = await socket.ReceiveAsync(buffer, ct);
+                    if (r.MessageType == WebSocketMessageType.Close) return;
+                    text.Write(buffer, 0, r.Count);
+                    if (!r.EndOfMessage) continue;
+                    var message = JsonDocument.Parse(text.ToArray()).RootElement;
+                    text.SetLength(0);
+                    if (message.GetProperty("type").GetString() == "command_result"
+                        && _pending.TryGetValue(message.GetProperty("data").GetProperty("command_id").GetString()!, out var reply))
+                        reply.TrySetResult(message.GetProperty("data"));
+                }
+            }
+            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
+        }
     }
 
     private sealed record EnrollBody(string? Code, string? RustdeskId, string? PeerId, string? Hostname);
     private sealed record OpenBody(string Subject, string Body, string? Priority, string? Category, string? ContactName, string? ContactEmail);
     private sealed record MessageBody(string Body);
     private sealed record StatusBody(string Status);
+    private sealed record CommandBody(string CommandName, JsonElement? Args, string? RustdeskId);
 
     public sealed record Message(int Id, string AuthorType, string Body, DateTimeOffset CreatedAt);
 

@@ -7,4 +7,7 @@ public sealed class AgentConfiguration
 
     /// <summary>The RustDesk executable; empty for the per-OS default.</summary>
     public string? RustDeskPath { get; set; }
+
+    /// <summary>The RustDesk service's RustDesk.toml; empty for the per-OS default.</summary>
+    public string? RustDeskConfigPath { get; set; }
 }

@@ -23,6 +23,7 @@ sealed class AgentRig : IAsyncDisposable
     public HttpClient Support = null!;
     public string RustDeskId = "";
     public string SocketPath = "";
+    public System.Diagnostics.Process? RustDeskService;
     private readonly CancellationTokenSource _stop = new();
     private Task _agent = Task.CompletedTask;
 
@@ -30,6 +31,10 @@ sealed class AgentRig : IAsyncDisposable
     {
         var rig = new AgentRig();
         Environment.SetEnvironmentVariable("RUSTDESK_STUB_DIR", rig.Dir.File("rustdesk"));
+        Environment.SetEnvironmentVariable("SMARTCTL_STUB_STATE", rig.Dir.File("smartctl.state"));
+        var path = Environment.GetEnvironmentVariable("PATH")!;
+        var smartctlDir = Path.Combine(Root, "stubs/smartctl");
+        if (!path.StartsWith(smartctlDir)) Environment.SetEnvironmentVariable("PATH", smartctlDir + ":" + path);
         rig.Backend = StubBackend.Build(["--urls=http://127.0.0.1:0", "--EnrollmentCodes=CODE-1,CODE-2", "--Logging:LogLevel:Default=Warning"]);
         await rig.Backend.StartAsync();
         rig.Support = new HttpClient { BaseAddress = new Uri(rig.Backend.Urls.First()) };
@@ -40,6 +45,7 @@ sealed class AgentRig : IAsyncDisposable
         {
             BackendHttpsUrl = rig.Backend.Urls.First(),
             RustDeskPath = Path.Combine(Root, "stubs/rustdesk/rustdesk"),
+            RustDeskConfigPath = rig.Dir.File("rustdesk/RustDesk.toml"),
         };
         var host = new AgentHost(cfg, NullLoggerFactory.Instance, rig.Dir.File("state"), rig.SocketPath);
         rig._agent = host.RunAsync(rig._stop.Token);
@@ -57,8 +63,36 @@ sealed class AgentRig : IAsyncDisposable
 
     public async Task<JsonElement> SupportTicketsAsync() => await Support.GetFromJsonAsync<JsonElement>("support/tickets");
 
+    /// <summary>Waits until machine.context says the backend WebSocket is up.</summary>
+    public async Task WaitOnlineAsync(Ipc ipc)
+    {
+        for (var i = 0; i < 400 && !(await ipc.ResultAsync("machine.context")).GetProperty("online").GetBoolean(); i++)
+            await Task.Delay(25);
+    }
+
+    /// <summary>The command_result data of a command sent from the stand-in's support side.</summary>
+    public async Task<JsonElement> CommandAsync(string name, object? args = null)
+    {
+        var response = await Support.PostAsJsonAsync("support/commands", new { command_name = name, args });
+        return await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public void StartRustDeskService()
+    {
+        RustDeskService = System.Diagnostics.Process.Start(Path.Combine(Root, "stubs/rustdesk/rustdesk"), "--service");
+        while (System.Diagnostics.Process.GetProcessesByName("rustdesk").Length == 0) Thread.Sleep(20);
+    }
+
+    public void StopRustDeskService()
+    {
+        RustDeskService?.Kill();
+        RustDeskService?.WaitForExit();
+        RustDeskService = null;
+    }
+
     public async ValueTask DisposeAsync()
     {
+        StopRustDeskService();
         _stop.Cancel();
         try { await _agent; } catch (OperationCanceledException) { }
         await Backend.StopAsync();
