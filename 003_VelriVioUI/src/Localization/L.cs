@@ -14,6 +14,11 @@ public static class L
     // ------------------------------------------------------------------
     public static string AppTitle => Lookup("AppTitle");
     public static string Hide => Lookup("Hide");
+    public static string TrayShow => Lookup("TrayShow");
+    public static string TrayExit => Lookup("TrayExit");
+    public static string ToastMessageAdded => Lookup("ToastMessageAdded");
+    public static string ToastStatusChanged => Lookup("ToastStatusChanged");
+    public static string ToastOpenHint => Lookup("ToastOpenHint");
 
     // ------------------------------------------------------------------
     // HomeView
@@ -69,6 +74,11 @@ public static class L
     {
         ["AppTitle"] = "SelreTec Support",
         ["Hide"] = "Hide",
+        ["TrayShow"] = "Show window",
+        ["TrayExit"] = "Exit",
+        ["ToastMessageAdded"] = "New reply from support",
+        ["ToastStatusChanged"] = "Ticket status changed",
+        ["ToastOpenHint"] = "Ticket #{0} — click to open it.",
         ["HomeHeroTitle"] = "🛟 Need help with this machine?",
         ["HomeHeroSubtitle"] = "Open a ticket — our support team will reach out as soon as possible.",
         ["RequestHelp"] = "Request help",
@@ -110,6 +120,11 @@ public static class L
     {
         ["AppTitle"] = "Suport SelreTec",
         ["Hide"] = "Ascunde",
+        ["TrayShow"] = "Afișează fereastra",
+        ["TrayExit"] = "Ieșire",
+        ["ToastMessageAdded"] = "Răspuns nou de la suport",
+        ["ToastStatusChanged"] = "Starea tichetului s-a schimbat",
+        ["ToastOpenHint"] = "Tichetul #{0} — apăsați pentru a-l deschide.",
         ["HomeHeroTitle"] = "🛟 Aveți nevoie de ajutor pe această stație?",
         ["HomeHeroSubtitle"] = "Deschideți un tichet — echipa de suport va răspunde cât de curând posibil.",
         ["RequestHelp"] = "Cere ajutor",
@@ -150,6 +165,11 @@ public static class L
     {
         ["AppTitle"] = "SelreTec Támogatás",
         ["Hide"] = "Elrejtés",
+        ["TrayShow"] = "Ablak megjelenítése",
+        ["TrayExit"] = "Kilépés",
+        ["ToastMessageAdded"] = "Új válasz a támogatástól",
+        ["ToastStatusChanged"] = "A hibajegy állapota megváltozott",
+        ["ToastOpenHint"] = "#{0} hibajegy — kattintson a megnyitáshoz.",
         ["HomeHeroTitle"] = "🛟 Segítségre van szüksége ezen a gépen?",
         ["HomeHeroSubtitle"] = "Nyisson hibajegyet — a támogatási csapatunk amint lehet jelentkezik.",
         ["RequestHelp"] = "Segítség kérése",

@@ -66,6 +66,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, INavigator
             ConnectionStatusText = "Disconnected. Retrying in a moment…";
             ShowConnectionBanner = true;
             OnPropertyChanged(nameof(ConnectionBannerBrush));
+            _ = ReconnectAsync();
         });
 
         // Posted, so the home screen appears only once the UI thread processes it, not before the
@@ -95,6 +96,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, INavigator
 
     [RelayCommand]
     private void Hide() => _hideWindow();
+
+    /// <summary>Connects again after the agent went away, round after round until it is back.</summary>
+    private async Task ReconnectAsync()
+    {
+        do await ConnectAndBootstrapAsync(); while (!_ipc.IsConnected);
+    }
 
     public async Task ConnectAndBootstrapAsync()
     {

@@ -24,7 +24,8 @@ public sealed partial class NewTicketViewModel : ObservableObject
     [ObservableProperty] private bool _attachDiagnostics = true;
     [ObservableProperty] private string? _contactName;
     [ObservableProperty] private string? _contactEmail;
-    [ObservableProperty] private bool _isSubmitting;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsBusy))] private bool _isSubmitting;
+    public bool IsBusy => IsSubmitting;
     [ObservableProperty] private string? _errorMessage;
 
     /// <summary>Protects against accidental double-submits (e.g. showcase button spam).</summary>

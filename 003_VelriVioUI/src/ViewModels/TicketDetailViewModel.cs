@@ -22,7 +22,8 @@ public sealed partial class TicketDetailViewModel : ObservableObject, IDisposabl
     [ObservableProperty] private TicketSummary? _summary;
     [ObservableProperty] private string _newReply = "";
     [ObservableProperty] private bool _isLoading = true;
-    [ObservableProperty] private bool _isSending;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsBusy))] private bool _isSending;
+    public bool IsBusy => IsSending;
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private bool _isClosed;
 
