@@ -23,7 +23,7 @@ public sealed class JournalEventLogReader : IEventLogReader
             entries.Add(new EventLogEntry(DateTimeOffset.FromUnixTimeMilliseconds(micros / 1000),
                 Text(e, "SYSLOG_IDENTIFIER") ?? Text(e, "_COMM") ?? "journal", level, Text(e, "MESSAGE") ?? ""));
         }
-        return entries.Take(maxCount).ToList();
+        return entries;
     }
 
     /// <summary>A journal field is a string, or an array of bytes when it is not valid UTF-8.</summary>
