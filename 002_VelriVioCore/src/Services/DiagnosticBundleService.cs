@@ -298,7 +298,9 @@ public sealed class DiagnosticBundleService
             var entry = zip.CreateEntry(entryName, CompressionLevel.Optimal);
             await using var stream = entry.Open();
             await using var writer = new StreamWriter(stream);
-            await writer.WriteAsync(content.AsMemory(), ct).ConfigureAwait(false);
+            // Written without the token, so an entry collected before the total timeout still
+            // holds its text, or the error text, after the timeout.
+            await writer.WriteAsync(content.AsMemory(), CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -85,16 +85,19 @@ public sealed class EnrollmentCoordinator
         // A token that is already stored skips the gate, which otherwise would only open through
         // Release in this process.
         if (IsEnrolled) return;
-        // Only one waiter gets through: the single permit is consumed and never returned, so later
-        // callers pass only through the IsEnrolled check.
+        // Each waiter that gets through hands the single permit on, so every waiter wakes.
         await _gate.WaitAsync(ct).ConfigureAwait(false);
+        _gate.Release();
     }
 
     public async Task<bool> WaitUntilEnrolledAsync(TimeSpan timeout, CancellationToken ct)
     {
         if (IsEnrolled) return true;
-        // Returns false on timeout; cancellation throws OperationCanceledException.
-        return await _gate.WaitAsync(timeout, ct).ConfigureAwait(false);
+        // Returns false on timeout; cancellation throws OperationCanceledException. A waiter that
+        // gets through hands the permit on.
+        if (!await _gate.WaitAsync(timeout, ct).ConfigureAwait(false)) return false;
+        _gate.Release();
+        return true;
     }
 
     /// <summary>Headless path: read the enrollment code from the configured file, redeem it and

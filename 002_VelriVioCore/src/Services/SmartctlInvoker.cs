@@ -224,9 +224,9 @@ public class SmartctlInvoker
                 };
                 using var p = Process.Start(psi);
                 if (p == null) continue;
-                // If the probe is still running after 2 s, reading ExitCode throws, and the empty
-                // catch moves on to the next candidate.
-                p.WaitForExit(2000);
+                // A probe still running after 2 s is killed, and the search moves on to the next
+                // candidate.
+                if (!p.WaitForExit(2000)) { try { p.Kill(); } catch { } continue; }
                 if (p.ExitCode == 0)
                 {
                     _resolvedPath = candidate;
@@ -425,9 +425,11 @@ public class SmartctlInvoker
         {
             await proc.WaitForExitAsync(linkedCts.Token);
         }
-        catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
+            // The child is killed on the caller's cancellation too, so it never outlives the call.
             try { proc.Kill(); } catch { }
+            if (!timeoutCts.IsCancellationRequested) throw;
         }
 
         var stdout = await stdoutTask;
@@ -485,9 +487,11 @@ public class SmartctlInvoker
         {
             await proc.WaitForExitAsync(linkedCts.Token);
         }
-        catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
+            // The child is killed on the caller's cancellation too, so it never outlives the call.
             try { proc.Kill(); } catch { }
+            if (!timeoutCts.IsCancellationRequested) throw;
         }
 
         return await stdoutTask;

@@ -41,10 +41,11 @@ public sealed class SmartctlProvisioner : ISmartctlProvisioner
 
             var targetPath = SmartctlPaths.BundledSmartctlPath;
             var versionSidecar = targetPath + ".version";
-            // Reuse only when the binary exists and the sidecar matches; a missing or unreadable
-            // sidecar forces a rewrite.
+            // Reuse only when the binary exists, the sidecar matches and the binary's bytes are the
+            // payload's; a missing or unreadable sidecar, or a changed binary, forces a rewrite.
             if (File.Exists(targetPath)
-                && ReadSidecar(versionSidecar) == payload.Version)
+                && ReadSidecar(versionSidecar) == payload.Version
+                && File.ReadAllBytes(targetPath).AsSpan().SequenceEqual(payload.Bytes))
             {
                 _logger.LogDebug("Bundled smartctl already up to date (v{Version}) at {Path}", payload.Version, targetPath);
                 return targetPath;

@@ -13,6 +13,8 @@ public sealed class StreamingChunker : IDisposable
     private readonly StringBuilder _stdoutPending = new();
     private readonly StringBuilder _stderrPending = new();
     private readonly object _lock = new();
+    // Held for a whole flush, so the callback never runs on two threads at once.
+    private readonly object _flushLock = new();
     private readonly ScriptOutputChunkCallback? _callback;
     private readonly Timer? _timer;
     private bool _disposed;
@@ -45,22 +47,25 @@ public sealed class StreamingChunker : IDisposable
     {
         if (_callback is null) return;
 
-        string? out_;
-        string? err;
-        // Take both buffers under the lock but invoke the callback outside it, so a slow callback
-        // never blocks appenders.
-        lock (_lock)
+        lock (_flushLock)
         {
-            out_ = _stdoutPending.Length > 0 ? _stdoutPending.ToString() : null;
-            err = _stderrPending.Length > 0 ? _stderrPending.ToString() : null;
-            _stdoutPending.Clear();
-            _stderrPending.Clear();
-        }
+            string? out_;
+            string? err;
+            // Take both buffers under the lock but invoke the callback outside it, so a slow callback
+            // never blocks appenders.
+            lock (_lock)
+            {
+                out_ = _stdoutPending.Length > 0 ? _stdoutPending.ToString() : null;
+                err = _stderrPending.Length > 0 ? _stderrPending.ToString() : null;
+                _stdoutPending.Clear();
+                _stderrPending.Clear();
+            }
 
-        // Within one tick all stdout is sent before stderr, so the order between the two streams
-        // is lost.
-        if (out_ is not null) _callback("stdout", out_);
-        if (err is not null) _callback("stderr", err);
+            // Within one tick all stdout is sent before stderr, so the order between the two streams
+            // is lost.
+            if (out_ is not null) _callback("stdout", out_);
+            if (err is not null) _callback("stderr", err);
+        }
     }
 
     public void Dispose()
@@ -68,8 +73,8 @@ public sealed class StreamingChunker : IDisposable
         if (_disposed) return;
         _disposed = true;
         try { _timer?.Dispose(); } catch { }
-        // The final flush sends lines appended since the last tick. A timer callback already in
-        // progress may still run alongside it.
+        // The final flush sends lines appended since the last tick, after a timer callback
+        // already in progress has finished.
         Flush();
     }
 }

@@ -75,3 +75,24 @@ public class EmbeddedPayloadTests
         Assert.Throws<InvalidOperationException>(() => EmbeddedUiPayload.LoadFrom(Asm, "none.bin", "tool.version"));
     }
 }
+
+/// <summary>Writes the real bundled path, so it runs apart from the agent tests that probe it.</summary>
+[Collection("agent")]
+public class SmartctlProvisionerTests
+{
+    [Fact]
+    public async Task A_changed_binary_beside_a_matching_sidecar_is_rewritten()
+    {
+        var provisioner = new SmartctlProvisioner(NullLogger<SmartctlProvisioner>.Instance,
+            typeof(SmartctlProvisionerTests).Assembly, "tool.bin", "tool.version");
+        var path = SmartctlPaths.BundledSmartctlPath;
+        try
+        {
+            Assert.Equal(path, await provisioner.EnsureAsync(default));
+            File.WriteAllText(path, "OTHER-BYTES");
+            Assert.Equal(path, await provisioner.EnsureAsync(default));
+            Assert.Equal(("BINARY-BYTES", "7.4.1"), (File.ReadAllText(path), File.ReadAllText(path + ".version")));
+        }
+        finally { File.Delete(path); File.Delete(path + ".version"); }
+    }
+}

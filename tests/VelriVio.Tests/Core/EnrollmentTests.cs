@@ -71,4 +71,16 @@ public class EnrollmentTests
         Assert.Equal(new VelriVio.Core.Models.EnrollResultDto(false,
             "Enrollment code invalid or expired — generate a new one in the portal."), result);
     }
+
+    [Fact]
+    public async Task Every_waiter_wakes_when_enrollment_succeeds()
+    {
+        var coordinator = new EnrollmentCoordinator(new FixedClient(new EnrollOutcome(EnrollOutcomeKind.Success, "tok")),
+            new MemoryTokenStore(), "", NullLogger<EnrollmentCoordinator>.Instance);
+        var waiters = new[] { coordinator.WaitUntilEnrolledAsync(default), coordinator.WaitUntilEnrolledAsync(default) };
+        var timed = coordinator.WaitUntilEnrolledAsync(TimeSpan.FromSeconds(5), default);
+        Assert.True((await coordinator.EnrollAsync("CODE", "id", "id", "h", default)).Ok);
+        await Task.WhenAll(waiters).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(await timed);
+    }
 }
