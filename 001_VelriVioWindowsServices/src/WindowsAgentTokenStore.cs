@@ -1,5 +1,7 @@
 using System.Runtime.Versioning;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using VelriVio.Core.Services;
@@ -9,7 +11,8 @@ namespace VelriVio.Windows.Services;
 /// <summary>
 /// Persists the agent's enrolled bearer token using Windows DPAPI
 /// (<see cref="ProtectedData"/>) with the machine scope (LocalMachine) and
-/// a fixed additional entropy value tied to the agent.
+/// a fixed additional entropy value tied to the agent. The file is readable only by SYSTEM and
+/// the Administrators, since machine scope lets any account that reads it decrypt it.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class WindowsAgentTokenStore : IAgentTokenStore
@@ -67,7 +70,15 @@ public sealed class WindowsAgentTokenStore : IAgentTokenStore
         var cipher = ProtectedData.Protect(plain, AdditionalEntropy, DataProtectionScope.LocalMachine);
         var encoded = Convert.ToBase64String(cipher);
         // Replaces the whole file. Unlike reading, errors here are not caught and reach the
-        // caller.
+        // caller. The file's access list is set to SYSTEM and the Administrators before the
+        // token is written into it.
+        var security = new FileSecurity();
+        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null),
+                FileSystemRights.FullControl, AccessControlType.Allow));
+        using (File.Open(_filePath, FileMode.OpenOrCreate)) { }
+        new FileInfo(_filePath).SetAccessControl(security);
         File.WriteAllText(_filePath, encoded);
         _logger.LogInformation("Agent token persisted at {Path}", _filePath);
     }

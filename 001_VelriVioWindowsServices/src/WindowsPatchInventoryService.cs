@@ -175,6 +175,7 @@ public class WindowsPatchInventoryService : IPatchInventoryService
     private void CollectHistory(dynamic session, List<PatchInfo> results, CancellationToken ct)
     {
         dynamic? searcher = null;
+        dynamic? history = null;
 
         try
         {
@@ -187,7 +188,7 @@ public class WindowsPatchInventoryService : IPatchInventoryService
             // with a count of zero.
             if (toRead == 0) return;
 
-            dynamic history = searcher.QueryHistory(0, toRead);
+            history = searcher.QueryHistory(0, toRead);
             int count = (int)history.Count;
 
             // Deduplicate by PatchId (pending update already collected above)
@@ -230,8 +231,8 @@ public class WindowsPatchInventoryService : IPatchInventoryService
                     try
                     {
                         // If the cast fails, date stays null, and InstalledAt is then stored as
-                        // null while the entry is still recorded.
-                        date = (DateTime)entry.Date;
+                        // null while the entry is still recorded. The history date is in UTC.
+                        date = DateTime.SpecifyKind((DateTime)entry.Date, DateTimeKind.Utc);
                     }
                     catch { }
 
@@ -240,12 +241,13 @@ public class WindowsPatchInventoryService : IPatchInventoryService
                     {
                         try
                         {
-                            failureReason = entry.Description as string;
+                            // The HRESULT as hex is the code that explains the failure.
+                            failureReason = $"HRESULT 0x{(int)entry.HResult:X8}";
                         }
                         catch
                         {
-                            // Fallback: HRESULT as hex
-                            failureReason = $"HRESULT 0x{(int)entry.HResult:X8}";
+                            // Fallback: the update's description
+                            failureReason = entry.Description as string;
                         }
                     }
 
@@ -273,12 +275,15 @@ public class WindowsPatchInventoryService : IPatchInventoryService
                     }
                 }
             }
-
-            try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(history); }
-            catch { }
         }
         finally
         {
+            // The history is released here too when cancellation or an error leaves the loop.
+            if (history != null)
+            {
+                try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(history); }
+                catch { }
+            }
             if (searcher != null)
             {
                 try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(searcher); }

@@ -114,8 +114,10 @@ public class WindowsPatchInstallHandler : ICommandHandler
             // installer is created, so a failed or partial download never reaches Install.
             if (dlResultCode is not (2 or 3))
             {
+                // The HRESULT is read before the result object is released.
+                var message = $"Patch download failed (code {dlResultCode}). HRESULT 0x{(int)downloadResult.HResult:X8}";
                 try { Marshal.FinalReleaseComObject(downloadResult); } catch { }
-                throw new InvalidOperationException($"Patch download failed (code {dlResultCode}). HRESULT 0x{(int)downloadResult.HResult:X8}");
+                throw new InvalidOperationException(message);
             }
             try { Marshal.FinalReleaseComObject(downloadResult); } catch { }
 
