@@ -66,7 +66,9 @@ public sealed class IpcClient : IAsyncDisposable
         }
 
         // The read loop's token is linked to the caller's token, so cancelling the token given to
-        // ConnectAsync later also stops reading and tears the connection down.
+        // ConnectAsync later also stops reading and tears the connection down. The source of an
+        // earlier connection is disposed first, which removes its registration on that token.
+        _readCts?.Dispose();
         _readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The loop starts before Connected fires, so handlers can issue CallAsync at once;
         // responses only resolve while the loop runs.
@@ -85,15 +87,19 @@ public sealed class IpcClient : IAsyncDisposable
             direction: PipeDirection.InOut,
             options: PipeOptions.Asynchronous);
 
-        // The timeout is 5,000 ms, i.e. 5 s, for the server pipe to accept.
-        await pipe.ConnectAsync(timeout: 5_000, ct).ConfigureAwait(false);
+        // The timeout is 5,000 ms, i.e. 5 s, for the server pipe to accept. A failed connect
+        // disposes the pipe.
+        try { await pipe.ConnectAsync(timeout: 5_000, ct).ConfigureAwait(false); }
+        catch { await pipe.DisposeAsync().ConfigureAwait(false); throw; }
         return pipe;
     }
 
     private static async Task<Stream> ConnectUnixAsync(CancellationToken ct)
     {
         var sock = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-        await sock.ConnectAsync(new UnixDomainSocketEndPoint(UnixSocketPath), ct).ConfigureAwait(false);
+        // A failed connect disposes the socket.
+        try { await sock.ConnectAsync(new UnixDomainSocketEndPoint(UnixSocketPath), ct).ConfigureAwait(false); }
+        catch { sock.Dispose(); throw; }
         // ownsSocket: true makes disposing the stream also close the socket.
         return new NetworkStream(sock, ownsSocket: true);
     }
@@ -104,7 +110,9 @@ public sealed class IpcClient : IAsyncDisposable
     /// </summary>
     public async Task<T?> CallAsync<T>(string method, object? payload, CancellationToken ct)
     {
-        if (_stream is null) throw new InvalidOperationException("Not connected");
+        // The stream is read once, so the read loop's teardown cannot null it before the write.
+        var stream = _stream;
+        if (stream is null) throw new InvalidOperationException("Not connected");
 
         var id = Guid.NewGuid().ToString("N");
         var envelope = IpcEnvelope.Create(id, method, payload);
@@ -123,8 +131,10 @@ public sealed class IpcClient : IAsyncDisposable
             await _writeLock.WaitAsync(ct).ConfigureAwait(false);
             try
             {
-                await IpcFraming.WriteFrameAsync(_stream, envelope, ct).ConfigureAwait(false);
+                await IpcFraming.WriteFrameAsync(stream, envelope, ct).ConfigureAwait(false);
             }
+            // A stream that the teardown disposed meanwhile is a lost connection.
+            catch (ObjectDisposedException) { throw new IpcException("connection lost"); }
             finally { _writeLock.Release(); }
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -246,14 +256,14 @@ public sealed class IpcClient : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // The loop is cancelled and awaited first, so its own cleanup finishes before this one
-        // runs and before the write lock is disposed.
+        // The loop is cancelled and awaited first, so its own cleanup, which raises Disconnected
+        // once, finishes before the write lock is disposed; without a loop the cleanup runs here.
         try { _readCts?.Cancel(); } catch { }
         if (_readLoopTask is not null)
         {
             try { await _readLoopTask.ConfigureAwait(false); } catch { }
         }
-        await CleanupConnectionAsync().ConfigureAwait(false);
+        else await CleanupConnectionAsync().ConfigureAwait(false);
         _writeLock.Dispose();
         _readCts?.Dispose();
     }

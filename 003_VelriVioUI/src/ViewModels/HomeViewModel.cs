@@ -17,7 +17,7 @@ namespace VelriVio.UI.ViewModels;
 /// Landing screen content. Loads the most recent tickets via the agent IPC bridge
 /// and reloads them whenever the IPC connection is (re-)established.
 /// </summary>
-public sealed partial class HomeViewModel : ObservableObject
+public sealed partial class HomeViewModel : ObservableObject, IDisposable
 {
     private readonly TicketingClient _tickets;
     private readonly INavigator _navigator;
@@ -45,6 +45,9 @@ public sealed partial class HomeViewModel : ObservableObject
     }
 
     private void OnIpcConnected() => Dispatcher.UIThread.Post(() => { _ = LoadRecentAsync(); });
+
+    /// <summary>Unsubscribes from Connected when the screen is left, so the client does not keep this view model.</summary>
+    public void Dispose() => _tickets.Connected -= OnIpcConnected;
 
     public async Task LoadRecentAsync()
     {

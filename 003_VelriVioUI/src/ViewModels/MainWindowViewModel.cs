@@ -76,7 +76,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, INavigator
 
     /// <summary>
     /// Each call builds a new HomeViewModel, which subscribes to Tickets.Connected and starts its
-    /// own load.
+    /// own load; a home screen that is left is disposed, which unsubscribes it.
     /// </summary>
     public void GoHome()
     {
@@ -84,6 +84,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, INavigator
         Dispatcher.UIThread.Post(() =>
             CurrentScreen = new HomeViewModel(_tickets, this, _loggerFactory.CreateLogger<HomeViewModel>()));
     }
+
+    partial void OnCurrentScreenChanged(object? oldValue, object? newValue) => (oldValue as HomeViewModel)?.Dispose();
 
     public void OpenNewTicket() => Dispatcher.UIThread.Post(() =>
         CurrentScreen = new NewTicketViewModel(_tickets, _settings, this, _loggerFactory.CreateLogger<NewTicketViewModel>()));
