@@ -229,25 +229,25 @@ public sealed class AgentTicketsClient
     {
         byte[] crlf = "\r\n"u8.ToArray();
 
-        void W(string s)
+        void WriteText(string s)
         {
             output.Write(Encoding.UTF8.GetBytes(s));
         }
 
-        W("--" + boundary + "\r\n");
-        W("Content-Disposition: form-data; name=\"is_diagnostic_bundle\"\r\n\r\n");
-        W(isDiagnosticBundle ? "true" : "false");
+        WriteText("--" + boundary + "\r\n");
+        WriteText("Content-Disposition: form-data; name=\"is_diagnostic_bundle\"\r\n\r\n");
+        WriteText(isDiagnosticBundle ? "true" : "false");
         // Each part's content ends with CRLF before the next boundary line.
         await output.WriteAsync(crlf, ct).ConfigureAwait(false);
 
-        W("--" + boundary + "\r\n");
-        W("Content-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\n");
-        W("Content-Type: " + contentType + "\r\n\r\n");
+        WriteText("--" + boundary + "\r\n");
+        WriteText("Content-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\n");
+        WriteText("Content-Type: " + contentType + "\r\n\r\n");
         await output.WriteAsync(data, ct).ConfigureAwait(false);
         await output.WriteAsync(crlf, ct).ConfigureAwait(false);
 
         // The closing boundary carries a trailing "--" to end the multipart body.
-        W("--" + boundary + "--\r\n");
+        WriteText("--" + boundary + "--\r\n");
     }
 
     /// <summary>

@@ -49,22 +49,22 @@ public sealed class StreamingChunker : IDisposable
 
         lock (_flushLock)
         {
-            string? out_;
-            string? err;
+            string? stdout;
+            string? stderr;
             // Take both buffers under the lock but invoke the callback outside it, so a slow callback
             // never blocks appenders.
             lock (_lock)
             {
-                out_ = _stdoutPending.Length > 0 ? _stdoutPending.ToString() : null;
-                err = _stderrPending.Length > 0 ? _stderrPending.ToString() : null;
+                stdout = _stdoutPending.Length > 0 ? _stdoutPending.ToString() : null;
+                stderr = _stderrPending.Length > 0 ? _stderrPending.ToString() : null;
                 _stdoutPending.Clear();
                 _stderrPending.Clear();
             }
 
             // Within one tick all stdout is sent before stderr, so the order between the two streams
             // is lost.
-            if (out_ is not null) _callback("stdout", out_);
-            if (err is not null) _callback("stderr", err);
+            if (stdout is not null) _callback("stdout", stdout);
+            if (stderr is not null) _callback("stderr", stderr);
         }
     }
 

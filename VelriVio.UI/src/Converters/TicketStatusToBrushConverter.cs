@@ -17,11 +17,11 @@ public sealed class TicketStatusToBrushConverter : IValueConverter
     /// Brushes are static and created once, so every ticket with the same status shares one brush
     /// object.
     /// </summary>
-    private static readonly IBrush Open   = new SolidColorBrush(Color.Parse("#3B82F6"));
-    private static readonly IBrush Prog   = new SolidColorBrush(Color.Parse("#F59E0B"));
-    private static readonly IBrush Wait   = new SolidColorBrush(Color.Parse("#6366F1"));
-    private static readonly IBrush Res    = new SolidColorBrush(Color.Parse("#10B981"));
-    private static readonly IBrush Closed = new SolidColorBrush(Color.Parse("#6B7280"));
+    private static readonly IBrush Open            = new SolidColorBrush(Color.Parse("#3B82F6"));
+    private static readonly IBrush InProgress      = new SolidColorBrush(Color.Parse("#F59E0B"));
+    private static readonly IBrush WaitingCustomer = new SolidColorBrush(Color.Parse("#6366F1"));
+    private static readonly IBrush Resolved        = new SolidColorBrush(Color.Parse("#10B981"));
+    private static readonly IBrush Closed          = new SolidColorBrush(Color.Parse("#6B7280"));
 
     /// <summary>
     /// Matching is case-insensitive because the value is upper-cased with the invariant culture
@@ -32,9 +32,9 @@ public sealed class TicketStatusToBrushConverter : IValueConverter
         (value as string)?.ToUpperInvariant() switch
         {
             "OPEN"             => Open,
-            "IN_PROGRESS"      => Prog,
-            "WAITING_CUSTOMER" => Wait,
-            "RESOLVED"         => Res,
+            "IN_PROGRESS"      => InProgress,
+            "WAITING_CUSTOMER" => WaitingCustomer,
+            "RESOLVED"         => Resolved,
             "CLOSED"           => Closed,
             _                  => Closed
         };

@@ -43,8 +43,8 @@ public class WindowsPatchInstallHandler : ICommandHandler
 
     private object InstallPatch(string patchId, CancellationToken ct)
     {
-        var t = Type.GetTypeFromProgID("Microsoft.Update.Session");
-        if (t == null) throw new InvalidOperationException("Microsoft.Update.Session ProgID not available");
+        var sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session");
+        if (sessionType == null) throw new InvalidOperationException("Microsoft.Update.Session ProgID not available");
         dynamic? session = null;
         dynamic? searcher = null;
         dynamic? found = null;
@@ -55,7 +55,7 @@ public class WindowsPatchInstallHandler : ICommandHandler
 
         try
         {
-            session = Activator.CreateInstance(t);
+            session = Activator.CreateInstance(sessionType);
             if (session == null) throw new InvalidOperationException("Cannot create Microsoft.Update.Session");
 
             searcher = session.CreateUpdateSearcher();
@@ -66,9 +66,9 @@ public class WindowsPatchInstallHandler : ICommandHandler
             found = searcher.Search("IsInstalled=0 AND IsHidden=0");
 
             // Find the target update
-            var uType = Type.GetTypeFromProgID("Microsoft.Update.UpdateColl");
-            if (uType == null) throw new InvalidOperationException("Microsoft.Update.UpdateColl ProgID not available");
-            updatesToInstall = Activator.CreateInstance(uType);
+            var collectionType = Type.GetTypeFromProgID("Microsoft.Update.UpdateColl");
+            if (collectionType == null) throw new InvalidOperationException("Microsoft.Update.UpdateColl ProgID not available");
+            updatesToInstall = Activator.CreateInstance(collectionType);
             if (updatesToInstall == null) throw new InvalidOperationException("Cannot create Microsoft.Update.UpdateColl");
 
             dynamic? target = null;
