@@ -142,8 +142,7 @@ public class SmartctlInvoker
         {
             // Used only when ATA attribute 5 was absent; an exception from this conversion reaches
             // the caller, and ReadSnapshotAsync turns it into null.
-            var nvme = json["nvme_smart_health_information_log"]?["media_errors"]?.Value<int?>();
-            reallocated = nvme;
+            reallocated = json["nvme_smart_health_information_log"]?["media_errors"]?.Value<int?>();
         }
 
         // Derive a coarse health grade: downgrade when we have warning signs

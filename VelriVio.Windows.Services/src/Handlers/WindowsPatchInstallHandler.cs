@@ -37,8 +37,7 @@ public class WindowsPatchInstallHandler : ICommandHandler
 
         // The Windows Update calls block, so they run on a pool thread; cancellation is only
         // checked between steps and cannot interrupt a download or install already in progress.
-        var result = await Task.Run(() => InstallPatch(patchId, cancellationToken), cancellationToken);
-        return result;
+        return await Task.Run(() => InstallPatch(patchId, cancellationToken), cancellationToken);
     }
 
     private object InstallPatch(string patchId, CancellationToken ct)
@@ -78,7 +77,7 @@ public class WindowsPatchInstallHandler : ICommandHandler
                 // Cancellation is checked for each update, so a cancelled search loop stops before
                 // anything is added to the collection.
                 ct.ThrowIfCancellationRequested();
-                var update = (dynamic)found.Updates[i];
+                var update = found.Updates[i];
                 var title = update.Title as string ?? "";
                 // The match is a case-insensitive substring of the title, so the first pending
                 // update whose title contains the ID wins, and the loop stops there.
@@ -167,7 +166,7 @@ public class WindowsPatchInstallHandler : ICommandHandler
                 result_code = installResultCode,
                 reboot_required = needsReboot,
                 error = errorDetail,
-                installed_at = success ? DateTime.UtcNow.ToString("o") : null!,
+                installed_at = success ? DateTime.UtcNow.ToString("o") : null,
             };
         }
         finally
