@@ -5,8 +5,8 @@ using System.Reflection;
 namespace VelriVio.Core.Services;
 
 /// <summary>
-/// Lädt den Agent-exe-Inhalt und die plain-text Version, die als Manifest-Resources
-/// eingebettet wurden. Fehlt eine der Resources, wird eine InvalidOperationException geworfen.
+/// Loads the UI executable's bytes and its plain-text version, both embedded as manifest
+/// resources. A missing resource throws InvalidOperationException.
 /// </summary>
 public sealed record EmbeddedUiPayload(byte[] Bytes, string Version)
 {

@@ -32,7 +32,7 @@ public static class L
     public static string Open => Lookup("Open");
 
     // ------------------------------------------------------------------
-    // TicketsView
+    // TicketListView / TicketDetailView
     // ------------------------------------------------------------------
     public static string MyTickets => Lookup("MyTickets");
     public static string Refresh => Lookup("Refresh");
@@ -44,7 +44,7 @@ public static class L
     public static string TicketClosedHint => Lookup("TicketClosedHint");
 
     // ------------------------------------------------------------------
-    // CreateTicketView
+    // NewTicketView
     // ------------------------------------------------------------------
     public static string NewTicket => Lookup("NewTicket");
     public static string Subject => Lookup("Subject");

@@ -3,14 +3,13 @@ using Avalonia.Markup.Xaml;
 
 namespace VelriVio.UI.Views;
 
-// Agent-Detailansicht eines Tickets. Die Ansicht zeigt einen Header (Zurück-Button,
-// Identifier, Subject und Status-Badge), den Comment-Thread, eine Reply-Box sowie
-// die Buttons „Mark resolved" und „Send reply".
+// Detail view of one ticket. It shows a header (back button, ticket number, subject and
+// status badge), the message thread, a reply box and the "Mark resolved" and "Send reply"
+// buttons.
 //
-// Action-Bar (Reply / Mark resolved) ist nur sichtbar, solange das Ticket nicht
-// geschlossen ist. Bei geschlossenem Ticket erscheint stattdessen ein Hinweis –
-// der Operator sieht die Konversation, kann aber keine Antwort absenden. Während
-// eine Aktion läuft, sind Reply-Box und Buttons gesperrt.
+// The action bar (reply / mark resolved) is visible only while the ticket is not closed. A
+// closed ticket shows a hint instead: the user sees the conversation but cannot send a
+// reply. While an action runs, the reply box and the buttons are disabled.
 public partial class TicketDetailView : UserControl
 {
 	public TicketDetailView()
